@@ -70,4 +70,179 @@ public class KarmaTests
         Assert.Equal(9, patchClasses.Count());
         Assert.Equal(patchClasses, applied);
     }
+
+    [Fact]
+    public void Job4_KarmaHediffLabelAndStageScaleWithLevel()
+    {
+        Pawn pawn = Colonist(Good, 3);
+        Hediff good = pawn.health.hediffSet.GetFirstHediffOfDef(Good);
+        Assert.Equal("선행의 업보 (Lv. 3)", good.Label);
+        Assert.Equal(0.15f, good.CurStage.statOffsets.Single(s => s.stat == StatDefOf.WorkSpeedGlobal).value, 4);
+        good.TryGetComp<HediffComp_KarmaEffect>().level = 4;
+        Assert.Equal(0.08f, good.CurStage.capMods.Single(c => c.capacity == PawnCapacityDefOf.Manipulation).offset, 4);
+
+        HediffStage evil = pawn.health.AddHediff(Evil).CurStage;
+        Assert.Equal(new[] { "MeleeDamageFactor", "AimingDelayFactor", "SocialImpact", "SuppressionGain", "SlaveSuppressionFallRate" }, evil.statOffsets.Select(s => s.stat.defName));
+        Assert.Equal(PawnCapacityDefOf.Consciousness, evil.capMods.Single().capacity);
+    }
+
+    [Fact]
+    public void Job5_InteractionPushesColonyKarmaAndCalmsOrScaresOutOfMentalState()
+    {
+        Pawn saint = Colonist(Good, 10), calmed = Spawn(new Faction());
+        calmed.MentalState = new MentalState { pawn = calmed };
+        Interact(saint, calmed);
+        Assert.Equal(2f, Karma(calmed, Good).individualXP);
+        Assert.False(calmed.InMentalState);
+        Assert.Empty(calmed.damageTaken);
+        Assert.Contains("[PositiveEvent]", console.ToString());
+
+        saint.health.RemoveHediff(saint.health.hediffSet.hediffs[0]);
+        Pawn tyrant = Colonist(Evil, 9), scared = Spawn(new Faction());
+        scared.MentalState = new MentalState { pawn = scared };
+        Interact(tyrant, scared);
+        Assert.Equal(-2f, Karma(scared, Evil).individualXP);
+        Assert.False(scared.InMentalState);
+        Assert.Equal(DamageDefOf.Stun, scared.damageTaken.Single().Def);
+    }
+
+    [Fact]
+    public void SettlementIsEvilOnlyWhenEvilLevelsOutweighGood()
+    {
+        Assert.False(KarmaUtility.IsPlayerSettlementEvil());
+        Colonist(Evil, 3);
+        Colonist(Good, 3);
+        Assert.False(KarmaUtility.IsPlayerSettlementEvil());
+        Colonist(Evil, 1);
+        Assert.True(KarmaUtility.IsPlayerSettlementEvil());
+    }
+
+    [Fact]
+    public void Job6_EvilLevel5TalkingToASlaveGivesFearAndSuppression()
+    {
+        foreach (var (level, feared) in new[] { (4, false), (5, true) })
+        {
+            Pawn slave = Colonist();
+            slave.guest.isSlave = true;
+            slave.needs.AllNeeds.Add(new Need_Suppression { CurLevel = 0.5f });
+            Interact(Colonist(Evil, level), slave);
+            Assert.Equal(feared, slave.needs.mood.thoughts.memories.Memories.Contains(KarmaDefOf.Karma_SlaveFear));
+            Assert.Equal(feared ? 0.55f : 0.5f, slave.needs.TryGetNeed<Need_Suppression>().CurLevel, 4);
+        }
+    }
+
+    [Fact]
+    public void Job7_ConvertAttemptLowersCertaintyByTheHigherLevelWithAMote()
+    {
+        Pawn preacher = Colonist(Good, 4), listener = Spawn(new Faction());
+        preacher.health.AddHediff(Evil).TryGetComp<HediffComp_KarmaEffect>().level = 2;
+        listener.ideo.Certainty = 0.8f;
+        Interact(preacher, listener, "ConvertIdeoAttempt");
+        Assert.Equal(0.6f, listener.ideo.Certainty, 4);
+        Assert.Contains("[Mote] 자비로운 감화", console.ToString());
+    }
+
+    [Fact]
+    public void Job8_NotEvilColonyWearsDownResistanceOfPrisonersInBed()
+    {
+        Pawn inBed = Spawn(new Faction()), standing = Spawn(new Faction());
+        foreach (Pawn p in new[] { inBed, standing })
+        {
+            p.guest.isPrisoner = true;
+            p.guest.HostFaction = Faction.OfPlayer;
+            p.guest.resistance = 10f;
+        }
+        inBed.inBed = true;
+        for (int i = 0; i < 2500; i++) Find.TickManager.DoSingleTick();
+        Assert.Equal((9.9f, 10f), (inBed.guest.resistance, standing.guest.resistance));
+
+        Colonist(Evil, 1);
+        for (int i = 0; i < 2500; i++) Find.TickManager.DoSingleTick();
+        Assert.Equal(9.9f, inBed.guest.resistance);
+    }
+
+    static Pawn Capture(Pawn captor, bool prisoner)
+    {
+        Pawn captive = Spawn(new Faction { hostile = true });
+        captive.guest.isPrisoner = prisoner;
+        captive.guest.resistance = 20f;
+        captive.guest.will = 10f;
+        captive.CurJob = new Job { targetB = captor };
+        captive.guest.CapturedBy(Faction.OfPlayer, captor);
+        return captive;
+    }
+
+    [Fact]
+    public void Job9_GoodCaptorSwaysCaptivesEvilCaptorBreaksPrisoners()
+    {
+        Assert.True(Capture(Colonist(Good, 15), false).IsColonist);
+        Pawn neutral = Capture(Colonist(Good, 1), false);
+        Assert.Null(neutral.Faction);
+
+        Pawn prisoner = Capture(Colonist(Evil, 3), true);
+        Assert.Equal((5f, 1f), (prisoner.guest.resistance, prisoner.guest.will));
+        Assert.Empty(prisoner.needs.mood.thoughts.memories.Memories);
+        Pawn broken = Capture(Colonist(Evil, 7), true);
+        Assert.Equal((0f, 0f), (broken.guest.resistance, broken.guest.will));
+        Assert.Contains(KarmaDefOf.Karma_SlaveFear, broken.needs.mood.thoughts.memories.Memories);
+    }
+
+    [Fact]
+    public void Job10_AQuarterOfHostileHumanlikesSpawnWithKarmaLevel1To10()
+    {
+        var hostile = new Faction { hostile = true };
+        var marked = Enumerable.Range(0, 400).Select(_ => Spawn(hostile)).Where(p => p.health.hediffSet.hediffs.Count > 0).ToList();
+        Assert.InRange(marked.Count, 70, 130);
+        Assert.All(marked, p => Assert.InRange(Karma(p, Evil).level, 1, 10));
+        Assert.Empty(Colonist().health.hediffSet.hediffs.Concat(Spawn(new Faction()).health.hediffSet.hediffs));
+
+        Colonist(Evil, 1);
+        Assert.Contains(Enumerable.Range(0, 100).Select(_ => Spawn(hostile)), p => Karma(p, Good) != null);
+    }
+
+    [Fact]
+    public void Job11_EvilAttackerDamageScalesByTargetKarmaAndMayErode()
+    {
+        Pawn attacker = Colonist(Evil, 100);
+        foreach (var (target, amount) in new[] { (Spawn(new Faction(), Evil, 1), 15f), (Spawn(new Faction(), Good, 10), 9.2f), (Spawn(new Faction()), 10f) })
+        {
+            target.TakeDamage(new DamageInfo(DamageDefOf.Cut, 10f, instigator: attacker));
+            Assert.Equal(amount, target.damageTaken.Single().Amount, 4);
+            Assert.True(target.health.hediffSet.HasHediff(KarmaDefOf.Devil_Erosion));
+        }
+        Pawn untouched = Spawn(new Faction());
+        untouched.TakeDamage(new DamageInfo(DamageDefOf.Cut, 10f, instigator: Colonist(Good, 5)));
+        Assert.Equal(10f, untouched.damageTaken.Single().Amount);
+        Assert.Empty(untouched.health.hediffSet.hediffs);
+    }
+
+    [Fact]
+    public void Job12_GameOverTextAtSettlementScoreOf500EitherWay()
+    {
+        var caravan = new Caravan();
+        caravan.PawnsListForReading.Add(new Pawn { Faction = Faction.OfPlayer });
+        Find.WorldObjects.Caravans.Add(caravan);
+        Deed(caravan.PawnsListForReading[0], "ReleasedPrisoner", KarmaType.Good, 300f);
+        foreach (var (type, xp, text) in new[] { (KarmaType.Evil, 800f, "[폭군의 종말]"), (KarmaType.Evil, 799f, null), (KarmaType.Good, 199f, null), (KarmaType.Good, 200f, "[성자의 유산]") })
+        {
+            map.mapPawns.AllPawns.Clear();
+            Deed(Colonist(), "ExecutedPrisoner", type, xp);
+            console.GetStringBuilder().Clear();
+            GenGameEnd.EndGameDialogMessage("끝");
+            Assert.Equal(text == null, console.ToString() == "[Dialog] 끝" + Environment.NewLine);
+            Assert.Contains(text ?? "끝", console.ToString());
+        }
+    }
+
+    [Fact]
+    public void Job13_KarmaXpAndLevelSurviveASaveGame()
+    {
+        Pawn pawn = Colonist();
+        Deed(pawn, "ReleasedPrisoner", KarmaType.Good, 320f);
+        string file = Path.Combine(LoadedModManager.ConfigFolderPath, "save.xml");
+        Scribe.Save(file, "savegame", pawn.health.hediffSet.hediffs[0].ExposeData);
+        Hediff loaded = HediffMaker.MakeHediff(Good, pawn);
+        Scribe.Load(file, loaded.ExposeData);
+        Assert.Equal((320f, 3), (loaded.TryGetComp<HediffComp_KarmaEffect>().individualXP, loaded.TryGetComp<HediffComp_KarmaEffect>().level));
+    }
 }
