@@ -18,9 +18,25 @@ Rand.Seed = 16;
 LoadedModManager.LoadAllPlayData(root.FullName, typeof(KarmaMod).Assembly);
 Console.WriteLine($"== Start: patched {string.Join(", ", Harmony.GetAllPatchedMethods().Select(m => m.Name))}");
 
-KarmaMod.settings.actionTypes["ReleasedPrisoner"] = KarmaType.Good;
-KarmaMod.settings.actionTypes["ExecutedPrisoner"] = KarmaType.Evil;
-KarmaMod.settings.actionXPs["ReleasedPrisoner"] = KarmaMod.settings.actionXPs["ExecutedPrisoner"] = 500f;
+Mod mod = LoadedModManager.runningMods.Single();
+void Draw()
+{
+    Widgets.screen.Clear();
+    mod.DoSettingsWindowContents(new Rect(0, 0, 600, 400));
+}
+Draw();
+Console.WriteLine($"== Settings window {mod.SettingsCategory()}: {string.Join(" | ", Widgets.screen.Select(e => e.text))}");
+// One click turns Neutral into Good, two into Evil; then the XP slider.
+foreach (var (action, clicks) in new[] { ("ReleasedPrisoner", 1), ("ExecutedPrisoner", 2) })
+{
+    Rect row = Widgets.screen.First(e => e.text == action).rect;
+    for (int i = 0; i < clicks; i++) { Widgets.clickAt = new Vector2(row.x + 300, row.y + 15); Draw(); }
+    Widgets.slideAt = (new Vector2(row.x + 425, row.y + 15), 500f);
+    Draw();
+}
+mod.WriteSettings();
+Draw();
+Console.WriteLine($"after clicks, slides and a save: {string.Join(" | ", Widgets.screen.Select(e => e.text))}");
 
 var map = new Map();
 Find.Maps.Add(map);

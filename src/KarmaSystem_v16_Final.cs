@@ -271,9 +271,18 @@ namespace KarmaSystem_Mod
     public static class HarmonyInit
     {
         /// <summary>
-        /// PatchAll applies every [HarmonyPatch] class in this assembly.
+        /// PatchAll applies every [HarmonyPatch] class in this assembly. Every karma action
+        /// (HistoryEventDef) without a saved entry starts as Neutral with 0 XP.
         /// </summary>
-        static HarmonyInit() { new Harmony("KarmaSystem.v16.Final").PatchAll(); }
+        static HarmonyInit()
+        {
+            new Harmony("KarmaSystem.v16.Final").PatchAll();
+            foreach (var def in DefDatabase<HistoryEventDef>.AllDefs)
+            {
+                KarmaMod.settings.actionTypes.TryAdd(def.defName, KarmaType.Neutral);
+                KarmaMod.settings.actionXPs.TryAdd(def.defName, 0f);
+            }
+        }
     }
     #endregion
 

@@ -64,11 +64,82 @@ public class KarmaTests
     public void Job1_StartBindsDefsBuildsSettingsAndAppliesEveryPatchClass()
     {
         Assert.Equal("Karma_SlaveFear", KarmaDefOf.Karma_SlaveFear.defName);
-        Assert.NotNull(KarmaMod.settings);
+        Assert.Equal(DefDatabase<HistoryEventDef>.AllDefs.Select(d => d.defName).Order(), KarmaMod.settings.actionTypes.Keys.Order());
         var patchClasses = typeof(KarmaMod).Assembly.GetTypes().Where(t => t.IsDefined(typeof(HarmonyPatch), false)).Select(t => t.Name).Order();
         var applied = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo).SelectMany(i => i.Prefixes.Concat(i.Postfixes)).Select(p => p.PatchMethod.DeclaringType.Name).Distinct().Order();
         Assert.Equal(9, patchClasses.Count());
         Assert.Equal(patchClasses, applied);
+    }
+
+    [Fact]
+    public void Job2_SettingsWindowCyclesTypeSetsXpAndSavesBoth()
+    {
+        Mod mod = LoadedModManager.runningMods.Single();
+        Rect Draw()
+        {
+            Widgets.screen.Clear();
+            mod.DoSettingsWindowContents(new Rect(0, 0, 600, 400));
+            return Widgets.screen.First(e => e.text == "HarvestedOrgan").rect;
+        }
+        KarmaMod.settings.actionTypes["HarvestedOrgan"] = KarmaType.Good;
+        Rect row = Draw();
+        Assert.All(DefDatabase<HistoryEventDef>.AllDefs, d => Assert.Contains(Widgets.screen, e => e.text == d.defName));
+        foreach (KarmaType expected in new[] { KarmaType.Evil, KarmaType.Neutral, KarmaType.Good })
+        {
+            Widgets.clickAt = new Vector2(row.x + 300, row.y + 15);
+            Draw();
+            Assert.Equal(expected, KarmaMod.settings.actionTypes["HarvestedOrgan"]);
+        }
+        Widgets.slideAt = (new Vector2(row.x + 425, row.y + 15), 320f);
+        Draw();
+        Assert.Equal(320f, KarmaMod.settings.actionXPs["HarvestedOrgan"]);
+
+        mod.WriteSettings();
+        KarmaSettings saved = KarmaMod.settings;
+        new KarmaMod(mod.Content);
+        Assert.NotSame(saved, KarmaMod.settings);
+        Assert.Equal(saved.actionTypes, KarmaMod.settings.actionTypes);
+        Assert.Equal(saved.actionXPs, KarmaMod.settings.actionXPs);
+    }
+
+    [Fact]
+    public void Job3_DeedsGiveKarmaAndWearDownTheOppositeKindFirst()
+    {
+        Pawn pawn = Colonist();
+        Deed(pawn, "ExecutedPrisoner", KarmaType.Evil, 300f);
+        Assert.Equal((300f, 3), (Karma(pawn, Evil).individualXP, Karma(pawn, Evil).level));
+        Deed(pawn, "ReleasedPrisoner", KarmaType.Good, 160f);
+        Assert.Equal((140f, 1), (Karma(pawn, Evil).individualXP, Karma(pawn, Evil).level));
+        Assert.Null(Karma(pawn, Good));
+        Deed(pawn, "ReleasedPrisoner", KarmaType.Good, 160f);
+        Assert.Null(Karma(pawn, Evil));
+        Assert.Equal(160f, Karma(pawn, Good).individualXP);
+    }
+
+    [Fact]
+    public void Job3_EnslavedIsAlwaysEvilNeutralUnlistedAndNonColonistDeedsGiveNothing()
+    {
+        Pawn pawn = Colonist(), other = Colonist(), stranger = Spawn(new Faction());
+        Deed(pawn, "Enslaved", KarmaType.Good, 50f);
+        Assert.Equal(50f, Karma(pawn, Evil).individualXP);
+        Assert.Null(Karma(pawn, Good));
+
+        Deed(other, "HarvestedOrgan", KarmaType.Neutral, 100f);
+        KarmaMod.settings.actionTypes.Remove("ReleasedPrisoner");
+        Find.HistoryEventsManager.RecordEvent(new HistoryEvent(DefDatabase<HistoryEventDef>.GetNamed("ReleasedPrisoner"), other));
+        Deed(stranger, "ExecutedPrisoner", KarmaType.Evil, 100f);
+        Assert.Empty(other.health.hediffSet.hediffs.Concat(stranger.health.hediffSet.hediffs));
+    }
+
+    [Fact]
+    public void LevelFormulaNeeds25TimesNTimesNPlus1Xp()
+    {
+        foreach (var (xp, level) in new[] { (0f, 0), (49f, 0), (50f, 1), (149f, 1), (150f, 2), (300f, 3), (2750f, 10) })
+        {
+            Pawn pawn = Colonist();
+            Deed(pawn, "ReleasedPrisoner", KarmaType.Good, xp);
+            Assert.Equal(level, Karma(pawn, Good).level);
+        }
     }
 
     [Fact]
