@@ -25,7 +25,8 @@ public class KarmaTests
     {
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "About", "About.xml"))) root = root.Parent;
-        LoadedModManager.ConfigFolderPath = Path.Combine(Path.GetTempPath(), "KarmaTests" + Guid.NewGuid());
+        LoadedModManager.ConfigFolderPath = Path.Combine(Path.GetTempPath(), "KarmaTestsConfig");
+        if (Directory.Exists(LoadedModManager.ConfigFolderPath)) Directory.Delete(LoadedModManager.ConfigFolderPath, true);
         LoadedModManager.LoadAllPlayData(root.FullName, typeof(KarmaMod).Assembly);
         Find.Maps.Add(map);
         Console.SetOut(console);
