@@ -121,8 +121,6 @@ namespace Verse
 
     public class HediffComp
     {
-        public HediffWithComps parent;
-        public HediffCompProperties props;
         public virtual void CompExposeData() { }
     }
 
@@ -140,13 +138,7 @@ namespace Verse
             hediff.def = def;
             hediff.pawn = pawn;
             if (hediff is HediffWithComps withComps)
-                foreach (HediffCompProperties props in def.comps)
-                {
-                    var comp = (HediffComp)Activator.CreateInstance(props.compClass);
-                    comp.parent = withComps;
-                    comp.props = props;
-                    withComps.comps.Add(comp);
-                }
+                foreach (HediffCompProperties props in def.comps) withComps.comps.Add((HediffComp)Activator.CreateInstance(props.compClass));
             return hediff;
         }
     }

@@ -53,7 +53,7 @@ namespace Verse
     [AttributeUsage(AttributeTargets.Class)]
     public class StaticConstructorOnStartupAttribute : Attribute { }
 
-    public class ModContentPack { public string RootDir, Name, PackageId; }
+    public class ModContentPack { public string PackageId; }
 
     // The game's start: loads one mod folder and its code, then starts the mod.
     public static class LoadedModManager
@@ -67,7 +67,7 @@ namespace Verse
         {
             assemblies.Add(modAssembly);
             XElement about = XElement.Load(Path.Combine(modFolder, "About", "About.xml"));
-            var content = new ModContentPack { RootDir = modFolder, Name = (string)about.Element("name"), PackageId = (string)about.Element("packageId") };
+            var content = new ModContentPack { PackageId = (string)about.Element("packageId") };
             using (Stream core = typeof(Def).Assembly.GetManifestResourceStream("CoreDefs.xml")) LoadDefs(XElement.Load(core));
             foreach (string file in Directory.GetFiles(Path.Combine(modFolder, "Defs"), "*.xml", SearchOption.AllDirectories)) LoadDefs(XElement.Load(file));
             List<Type> types = assemblies.SelectMany(a => a.GetTypes()).ToList();
