@@ -61,20 +61,19 @@ namespace Verse
         public static readonly List<Def> defs = new List<Def>();
         public static readonly List<Mod> runningMods = new List<Mod>();
         public static string ConfigFolderPath = Path.Combine(Path.GetTempPath(), "GameConfig");
-        static readonly List<Assembly> assemblies = new List<Assembly> { typeof(Def).Assembly };
+        static List<Type> types;
 
         public static void LoadAllPlayData(string modFolder, Assembly modAssembly)
         {
-            assemblies.Add(modAssembly);
+            types = typeof(Def).Assembly.GetTypes().Concat(modAssembly.GetTypes()).ToList();
             XElement about = XElement.Load(Path.Combine(modFolder, "About", "About.xml"));
             var content = new ModContentPack { PackageId = (string)about.Element("packageId") };
             using (Stream core = typeof(Def).Assembly.GetManifestResourceStream("CoreDefs.xml")) LoadDefs(XElement.Load(core));
             foreach (string file in Directory.GetFiles(Path.Combine(modFolder, "Defs"), "*.xml", SearchOption.AllDirectories)) LoadDefs(XElement.Load(file));
-            List<Type> types = assemblies.SelectMany(a => a.GetTypes()).ToList();
             foreach (Type t in types.Where(t => t.IsDefined(typeof(DefOfAttribute))))
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Public | BindingFlags.Static))
                     f.SetValue(null, defs.FirstOrDefault(d => d.defName == f.Name && f.FieldType.IsInstanceOfType(d)) ?? throw new Exception($"{t.Name}.{f.Name}: no {f.FieldType.Name} of that name"));
-            foreach (Type t in modAssembly.GetTypes().Where(t => t.IsSubclassOf(typeof(Mod)) && !t.IsAbstract)) runningMods.Add((Mod)Activator.CreateInstance(t, content));
+            foreach (Type t in types.Where(t => t.IsSubclassOf(typeof(Mod)) && !t.IsAbstract)) runningMods.Add((Mod)Activator.CreateInstance(t, content));
             foreach (Type t in types.Where(t => t.IsDefined(typeof(StaticConstructorOnStartupAttribute)))) RuntimeHelpers.RunClassConstructor(t.TypeHandle);
         }
 
@@ -83,7 +82,7 @@ namespace Verse
             foreach (XElement e in root.Elements()) defs.Add((Def)ParseHelper.FromXml(e, FindType(e.Name.LocalName)));
         }
 
-        public static Type FindType(string name) => assemblies.SelectMany(a => a.GetTypes()).FirstOrDefault(t => t.FullName == name || t.Name == name) ?? throw new Exception("No type named " + name);
+        public static Type FindType(string name) => types.FirstOrDefault(t => t.FullName == name || t.Name == name) ?? throw new Exception("No type named " + name);
     }
 
     public static class ParseHelper
