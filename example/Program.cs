@@ -88,7 +88,6 @@ Console.WriteLine($"{prisoner.LabelShort}: resistance {prisoner.guest.resistance
 Console.WriteLine("== Capture");
 foreach (var (captive, captor) in new[] { (Spawn("부상병", enemies), saint), (prisoner, tyrant) })
 {
-    captive.CurJob = new Job { targetB = captor };
     captive.guest.CapturedBy(Faction.OfPlayer, captor);
     Console.WriteLine($"{captive.LabelShort}: colonist {captive.IsColonist}, factionless {captive.Faction == null}, resistance {captive.guest.resistance}");
 }

@@ -39,7 +39,7 @@ namespace KarmaSystem_Mod
     {
         public static void Postfix(Pawn initiator, Pawn recipient)
         {
-            if (initiator == null || recipient == null || !initiator.IsColonist || recipient.ideo == null) return;
+            if (initiator == null || recipient == null || !initiator.IsColonist || recipient.ideo == null || recipient.Ideo == initiator.Ideo) return;
             int gLv = initiator.health.hediffSet.GetFirstHediffOfDef(KarmaDefOf.Hediff_GoodKarma_Buff)?.TryGetComp<HediffComp_KarmaEffect>()?.level ?? 0;
             int eLv = initiator.health.hediffSet.GetFirstHediffOfDef(KarmaDefOf.Hediff_EvilKarma_Buff)?.TryGetComp<HediffComp_KarmaEffect>()?.level ?? 0;
             // Zero from both levels means neither hediff exists or both are level 0, so the
@@ -67,7 +67,7 @@ namespace KarmaSystem_Mod
             if (__instance.IsHashIntervalTick(2500) && !KarmaUtility.IsPlayerSettlementEvil())
             {
                 if (__instance.guest != null && __instance.guest.resistance > 0)
-                    __instance.guest.resistance -= 0.1f;
+                    __instance.guest.resistance = Math.Max(0f, __instance.guest.resistance - 0.1f);
             }
         }
     }
@@ -140,9 +140,8 @@ namespace KarmaSystem_Mod
             var comp = hediff.TryGetComp<HediffComp_KarmaEffect>();
             if (comp != null)
             {
-                // Evil influence subtracts, so this XP runs negative on the evil hediff. The level
-                // uses the absolute value, so it rises either way.
-                comp.individualXP += (type == KarmaType.Good ? amount : -amount);
+                // The XP is added to whichever hediff the influence chose, good or evil.
+                comp.individualXP += amount;
                 // Level is floor((sqrt(2500 + 400·|XP|) − 50) / 100), so level n needs 25·n·(n+1)
                 // XP. For example, 50 XP gives level 1, 150 gives 2, and 300 gives 3 (sqrt(122500)
                 // = 350, so 300/100 = 3). Zero XP gives level 0.
@@ -154,21 +153,19 @@ namespace KarmaSystem_Mod
     [HarmonyPatch(typeof(Pawn_GuestTracker), "CapturedBy")]
     public static class Patch_KarmaInteractionSystem
     {
-        public static void Postfix(Pawn ___pawn, Faction by)
+        public static void Postfix(Pawn ___pawn, Faction by, Pawn byPawn)
         {
             if (by != Faction.OfPlayer || ___pawn == null) return;
-            // The captor is taken from targetB of the captured pawn's current job. With no job or
-            // no pawn there, nothing happens.
-            Pawn captor = ___pawn.CurJob?.targetB.Pawn;
+            // The captor is the pawn the capture names. With no pawn there, nothing happens.
+            Pawn captor = byPawn;
             if (captor == null || !captor.IsColonist) return;
 
             int gLv = captor.health.hediffSet.GetFirstHediffOfDef(KarmaDefOf.Hediff_GoodKarma_Buff)?.TryGetComp<HediffComp_KarmaEffect>()?.level ?? 0;
             int eLv = captor.health.hediffSet.GetFirstHediffOfDef(KarmaDefOf.Hediff_EvilKarma_Buff)?.TryGetComp<HediffComp_KarmaEffect>()?.level ?? 0;
 
-            // Only a captive who is not yet a prisoner can be swayed. At 7% per level, a level 5
-            // captor has a 35% chance to recruit outright, and otherwise the captive becomes
-            // factionless.
-            if (gLv >= 1 && !___pawn.IsPrisoner)
+            // A good captor sways the captive. At 7% per level, a level 5 captor has a 35% chance
+            // to recruit outright, and otherwise the captive becomes factionless.
+            if (gLv >= 1)
             {
                 float chance = gLv * 0.07f;
                 if (Rand.Value < chance)

@@ -173,7 +173,7 @@ public class KarmaTests
         Pawn tyrant = Colonist(Evil, 9), scared = Spawn(new Faction());
         scared.MentalState = new MentalState { pawn = scared };
         Interact(tyrant, scared);
-        Assert.Equal(-2f, Karma(scared, Evil).individualXP);
+        Assert.Equal(2f, Karma(scared, Evil).individualXP);
         Assert.False(scared.InMentalState);
         Assert.Equal(DamageDefOf.Stun, scared.damageTaken.Single().Def);
     }
@@ -233,13 +233,11 @@ public class KarmaTests
         Assert.Equal(9.9f, inBed.guest.resistance);
     }
 
-    static Pawn Capture(Pawn captor, bool prisoner)
+    static Pawn Capture(Pawn captor)
     {
         Pawn captive = Spawn(new Faction { hostile = true });
-        captive.guest.isPrisoner = prisoner;
         captive.guest.resistance = 20f;
         captive.guest.will = 10f;
-        captive.CurJob = new Job { targetB = captor };
         captive.guest.CapturedBy(Faction.OfPlayer, captor);
         return captive;
     }
@@ -247,14 +245,14 @@ public class KarmaTests
     [Fact]
     public void Job9_GoodCaptorSwaysCaptivesEvilCaptorBreaksPrisoners()
     {
-        Assert.True(Capture(Colonist(Good, 15), false).IsColonist);
-        Pawn neutral = Capture(Colonist(Good, 1), false);
+        Assert.True(Capture(Colonist(Good, 15)).IsColonist);
+        Pawn neutral = Capture(Colonist(Good, 1));
         Assert.Null(neutral.Faction);
 
-        Pawn prisoner = Capture(Colonist(Evil, 3), true);
+        Pawn prisoner = Capture(Colonist(Evil, 3));
         Assert.Equal((5f, 1f), (prisoner.guest.resistance, prisoner.guest.will));
         Assert.Empty(prisoner.needs.mood.thoughts.memories.Memories);
-        Pawn broken = Capture(Colonist(Evil, 7), true);
+        Pawn broken = Capture(Colonist(Evil, 7));
         Assert.Equal((0f, 0f), (broken.guest.resistance, broken.guest.will));
         Assert.Contains(KarmaDefOf.Karma_SlaveFear, broken.needs.mood.thoughts.memories.Memories);
     }

@@ -18,7 +18,6 @@ namespace Verse
         public Map Map;
         public Vector3 DrawPos;
         public RaceProperties RaceProps = new RaceProperties();
-        public Job CurJob;
         public MentalState MentalState;
         public bool inBed;
         public readonly List<DamageInfo> damageTaken = new List<DamageInfo>();
@@ -39,6 +38,7 @@ namespace Verse
         public bool IsPrisoner => guest.isPrisoner;
         public bool IsPrisonerOfColony => IsPrisoner && guest.HostFaction == Faction.OfPlayer;
         public bool IsSlave => guest.isSlave;
+        public Ideo Ideo => ideo.Ideo;
         public bool InMentalState => MentalState != null;
         public bool HostileTo(Faction fac) => Faction != null && fac != null && Faction != fac && (Faction.hostile || fac.hostile);
         public void SetFaction(Faction newFaction) => Faction = newFaction;
@@ -175,12 +175,6 @@ namespace Verse
         public void SetAmount(float newAmount) => Amount = newAmount;
     }
 
-    public struct LocalTargetInfo
-    {
-        public Pawn Pawn;
-        public static implicit operator LocalTargetInfo(Pawn pawn) => new LocalTargetInfo { Pawn = pawn };
-    }
-
     public class Map { public readonly MapPawns mapPawns = new MapPawns(); }
 
     public class MapPawns
@@ -213,8 +207,6 @@ namespace Verse
 
 namespace Verse.AI
 {
-    public class Job { public LocalTargetInfo targetB; }
-
     public class MentalState
     {
         public Pawn pawn;

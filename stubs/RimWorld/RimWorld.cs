@@ -52,8 +52,8 @@ namespace RimWorld
         public float resistance, will;
         public Pawn_GuestTracker(Pawn pawn) { this.pawn = pawn; }
 
-        // Being taken by a faction makes it the host; prisoner status is set apart from this.
-        public void CapturedBy(Faction by, Pawn byPawn = null) => HostFaction = by;
+        // Being taken by a faction makes the pawn its prisoner.
+        public void CapturedBy(Faction by, Pawn byPawn = null) { HostFaction = by; isPrisoner = true; }
     }
 
     public static class RestUtility
@@ -61,8 +61,12 @@ namespace RimWorld
         public static bool InBed(Pawn p) => p.inBed;
     }
 
+    public class Ideo { }
+
+    // Each pawn starts with an ideoligion of its own.
     public class Pawn_IdeoTracker
     {
+        public Ideo Ideo = new Ideo();
         public float Certainty;
         public void OffsetCertainty(float offset) => Certainty = Math.Clamp(Certainty + offset, 0f, 1f);
     }
