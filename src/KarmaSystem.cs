@@ -11,7 +11,7 @@ using System.Linq;
 
 namespace KarmaSystem_Mod
 {
-    #region 1. Global Settlement Logic
+    #region Global Settlement Logic
 
     [HarmonyPatch(typeof(GenGameEnd), nameof(GenGameEnd.EndGameDialogMessage), new Type[] { typeof(string), typeof(bool) })]
     public static class Patch_KarmaGameOverMessage
@@ -32,7 +32,7 @@ namespace KarmaSystem_Mod
 
     #endregion
 
-    #region 2. Devotion & Interaction
+    #region Devotion & Interaction
 
     [HarmonyPatch(typeof(InteractionWorker_ConvertIdeoAttempt), nameof(InteractionWorker_ConvertIdeoAttempt.Interacted))]
     public static class Patch_KarmaConvertInfluence
@@ -74,7 +74,7 @@ namespace KarmaSystem_Mod
 
     #endregion
 
-    #region 3. Social Contagion & Capture
+    #region Social Contagion & Capture
 
     [HarmonyPatch]
     public static class Patch_KarmaSocialContagion
@@ -202,7 +202,7 @@ namespace KarmaSystem_Mod
     }
     #endregion
 
-    #region 4. Core Classes & Settings
+    #region Core Classes & Settings
 
     [DefOf]
     public static class KarmaDefOf
@@ -283,7 +283,7 @@ namespace KarmaSystem_Mod
     }
     #endregion
 
-    #region 5. Helpers & NPC Logic
+    #region Helpers & NPC Logic
 
     public static class KarmaUtility
     {
@@ -476,7 +476,7 @@ namespace KarmaSystem_Mod
     }
     #endregion
 
-    #region 6. Final Engine
+    #region Karma Hediff
 
     // 업보 보유자 본인의 능력치를 업보 레벨에 따라 조정
     public class Hediff_KarmaLevelBuff : HediffWithComps
