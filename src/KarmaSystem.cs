@@ -49,8 +49,7 @@ namespace KarmaSystem_Mod
             {
                 // Each level removes 0.05 certainty, using whichever karma level is higher. A tie
                 // shows the evil text.
-                float offset = effectiveLv * 0.05f;
-                recipient.ideo.OffsetCertainty(-offset);
+                recipient.ideo.OffsetCertainty(-effectiveLv * 0.05f);
                 MoteMaker.ThrowText(recipient.DrawPos, recipient.Map, gLv > eLv ? "자비로운 감화" : "공포의 위압", 4.0f);
             }
         }
@@ -167,8 +166,7 @@ namespace KarmaSystem_Mod
             // to recruit outright, and otherwise the captive becomes factionless.
             if (gLv >= 1)
             {
-                float chance = gLv * 0.07f;
-                if (Rand.Value < chance)
+                if (Rand.Value < gLv * 0.07f)
                 {
                     ___pawn.SetFaction(Faction.OfPlayer);
                     Messages.Message($"{captor.LabelShort}의 고결한 인품에 감동한 {___pawn.LabelShort}이(가) 즉시 합류했습니다!", ___pawn, MessageTypeDefOf.PositiveEvent);
@@ -184,9 +182,8 @@ namespace KarmaSystem_Mod
             if (eLv >= 1 && ___pawn.IsPrisoner)
             {
                 // Each evil level removes 5 resistance and 3 will, each floored at 0.
-                float resistanceReduction = eLv * 5.0f;
-                ___pawn.guest.resistance = Math.Max(0, (float)___pawn.guest.resistance - resistanceReduction);
-                ___pawn.guest.will = Math.Max(0, (float)___pawn.guest.will - (eLv * 3.0f));
+                ___pawn.guest.resistance = Math.Max(0, ___pawn.guest.resistance - eLv * 5.0f);
+                ___pawn.guest.will = Math.Max(0, ___pawn.guest.will - eLv * 3.0f);
                 // Evil level 7 or higher always breaks the prisoner fully, whatever resistance was
                 // left.
                 if (eLv >= 7 || ___pawn.guest.resistance <= 0)
@@ -423,7 +420,7 @@ namespace KarmaSystem_Mod
             {
                 string d = historyEvent.def.defName;
                 // 강제적 노예화(Enslaved)는 설정된 유형과 관계없이 무조건 악 업보로 처리
-                bool isEnslaved = d.Equals("Enslaved", System.StringComparison.OrdinalIgnoreCase);
+                bool isEnslaved = d.Equals("Enslaved", StringComparison.OrdinalIgnoreCase);
 
                 if (KarmaMod.settings.actionTypes != null && KarmaMod.settings.actionTypes.TryGetValue(d, out KarmaType type))
                 {
