@@ -62,7 +62,7 @@ public class KarmaTests
     static void Interact(Pawn initiator, Pawn recipient, string interaction = "Chitchat") => initiator.interactions.TryInteractWith(recipient, DefDatabase<InteractionDef>.GetNamed(interaction));
 
     [Fact]
-    public void Job1_StartBindsDefsBuildsSettingsAndAppliesEveryPatchClass()
+    public void StartBindsDefsBuildsSettingsAndAppliesEveryPatchClass()
     {
         Assert.Equal("Karma_SlaveFear", KarmaDefOf.Karma_SlaveFear.defName);
         Assert.Equal(DefDatabase<HistoryEventDef>.AllDefs.Select(d => d.defName).Order(), KarmaMod.settings.actionTypes.Keys.Order());
@@ -73,7 +73,7 @@ public class KarmaTests
     }
 
     [Fact]
-    public void Job2_SettingsWindowCyclesTypeSetsXpAndSavesBoth()
+    public void SettingsWindowCyclesTypeSetsXpAndSavesBoth()
     {
         Mod mod = LoadedModManager.runningMods.Single();
         Rect Draw()
@@ -104,7 +104,7 @@ public class KarmaTests
     }
 
     [Fact]
-    public void Job3_DeedsGiveKarmaAndWearDownTheOppositeKindFirst()
+    public void DeedsGiveKarmaAndWearDownTheOppositeKindFirst()
     {
         Pawn pawn = Colonist();
         Deed(pawn, "ExecutedPrisoner", KarmaType.Evil, 300f);
@@ -118,7 +118,7 @@ public class KarmaTests
     }
 
     [Fact]
-    public void Job3_EnslavedIsAlwaysEvilNeutralUnlistedAndNonColonistDeedsGiveNothing()
+    public void EnslavedIsAlwaysEvilNeutralUnlistedAndNonColonistDeedsGiveNothing()
     {
         Pawn pawn = Colonist(), other = Colonist(), stranger = Spawn(new Faction());
         Deed(pawn, "Enslaved", KarmaType.Good, 50f);
@@ -144,7 +144,7 @@ public class KarmaTests
     }
 
     [Fact]
-    public void Job4_KarmaHediffLabelAndStageScaleWithLevel()
+    public void KarmaHediffLabelAndStageScaleWithLevel()
     {
         Pawn pawn = Colonist(Good, 3);
         Hediff good = pawn.health.hediffSet.GetFirstHediffOfDef(Good);
@@ -159,7 +159,7 @@ public class KarmaTests
     }
 
     [Fact]
-    public void Job5_InteractionPushesColonyKarmaAndCalmsOrScaresOutOfMentalState()
+    public void InteractionPushesColonyKarmaAndCalmsOrScaresOutOfMentalState()
     {
         Pawn saint = Colonist(Good, 10), calmed = Spawn(new Faction());
         calmed.MentalState = new MentalState { pawn = calmed };
@@ -190,7 +190,7 @@ public class KarmaTests
     }
 
     [Fact]
-    public void Job6_EvilLevel5TalkingToASlaveGivesFearAndSuppression()
+    public void EvilLevel5TalkingToASlaveGivesFearAndSuppression()
     {
         foreach (var (level, feared) in new[] { (4, false), (5, true) })
         {
@@ -204,7 +204,7 @@ public class KarmaTests
     }
 
     [Fact]
-    public void Job7_ConvertAttemptLowersCertaintyByTheHigherLevelWithAMote()
+    public void ConvertAttemptLowersCertaintyByTheHigherLevelWithAMote()
     {
         Pawn preacher = Colonist(Good, 4), listener = Spawn(new Faction());
         preacher.health.AddHediff(Evil).TryGetComp<HediffComp_KarmaEffect>().level = 2;
@@ -215,7 +215,7 @@ public class KarmaTests
     }
 
     [Fact]
-    public void Job8_NotEvilColonyWearsDownResistanceOfPrisonersInBed()
+    public void NotEvilColonyWearsDownResistanceOfPrisonersInBed()
     {
         Pawn inBed = Spawn(new Faction()), standing = Spawn(new Faction());
         foreach (Pawn p in new[] { inBed, standing })
@@ -243,7 +243,7 @@ public class KarmaTests
     }
 
     [Fact]
-    public void Job9_GoodCaptorSwaysCaptivesEvilCaptorBreaksPrisoners()
+    public void GoodCaptorSwaysCaptivesEvilCaptorBreaksPrisoners()
     {
         Assert.True(Capture(Colonist(Good, 15)).IsColonist);
         Pawn neutral = Capture(Colonist(Good, 1));
@@ -258,7 +258,7 @@ public class KarmaTests
     }
 
     [Fact]
-    public void Job10_AQuarterOfHostileHumanlikesSpawnWithKarmaLevel1To10()
+    public void AQuarterOfHostileHumanlikesSpawnWithKarmaLevel1To10()
     {
         var hostile = new Faction { hostile = true };
         var marked = Enumerable.Range(0, 400).Select(_ => Spawn(hostile)).Where(p => p.health.hediffSet.hediffs.Count > 0).ToList();
@@ -271,7 +271,7 @@ public class KarmaTests
     }
 
     [Fact]
-    public void Job11_EvilAttackerDamageScalesByTargetKarmaAndMayErode()
+    public void EvilAttackerDamageScalesByTargetKarmaAndMayErode()
     {
         Pawn attacker = Colonist(Evil, 100);
         foreach (var (target, amount) in new[] { (Spawn(new Faction(), Evil, 1), 15f), (Spawn(new Faction(), Good, 10), 9.2f), (Spawn(new Faction()), 10f) })
@@ -287,7 +287,7 @@ public class KarmaTests
     }
 
     [Fact]
-    public void Job12_GameOverTextAtSettlementScoreOf500EitherWay()
+    public void GameOverTextAtSettlementScoreOf500EitherWay()
     {
         var caravan = new Caravan();
         caravan.PawnsListForReading.Add(new Pawn { Faction = Faction.OfPlayer });
@@ -305,7 +305,7 @@ public class KarmaTests
     }
 
     [Fact]
-    public void Job13_KarmaXpAndLevelSurviveASaveGame()
+    public void KarmaXpAndLevelSurviveASaveGame()
     {
         Pawn pawn = Colonist();
         Deed(pawn, "ReleasedPrisoner", KarmaType.Good, 320f);
